@@ -203,7 +203,7 @@ namespace ArxAddInWiz
 			}
 			            
 			// The text box is used as a regular text field
-			if (itemDef==null || itemDef.colType==ArxCmdsListCtrlDef.ColumnType.Textbox)
+			if (itemDef==null || itemDef.colType==ArxCmdsListCtrlDef.ColumnType.Editbox)
 			{
 				// Get text 
 				edit.Text = "";

@@ -288,3 +288,8 @@ namespace ArxAddInWiz
 		static private bool mbExecInAction = false;
 	}
 }
+namespace ArxAddInWiz.WebDownload
+{
+	public delegate bool DownloadProgressHandler(int bytesRead, int totalBytes);
+	public delegate void DownloadCompleteHandler(byte[] dataDownloaded);
+}

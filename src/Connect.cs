@@ -14,6 +14,7 @@ namespace ArxAddInWiz
 	using System.Text;
 	using System.Diagnostics;
 	using System.Threading;
+	using Thread = System.Threading.Thread;
 	using XmlConfigurator;
 	using Microsoft.VisualStudio.VCCodeModel;
 	using Microsoft.VisualStudio.VCProjectEngine;
