@@ -711,7 +711,7 @@ namespace ArxAddInWiz
                         catch
                         {
                             node.Remove();
-                            i--;
+                            j--;
                             System.Diagnostics.Trace.WriteLine("Exception: UpdateClassExec #2");
                         }
                     }
@@ -1544,6 +1544,26 @@ namespace ArxAddInWiz
         /// </summary>
         private void DisconnectIDEEvents()
         {
+        }
+
+        /// <summary>
+        /// Keeps the IDE's event objects and points the stored handlers at this control's
+        /// methods, then attaches them.
+        /// </summary>
+        private void ConnectIDEEvents()
+        {
+            solutionEvents = mDte.Events.SolutionEvents;
+            solutionItemsEvents = mDte.Events.SolutionItemsEvents;
+            documentEvents = mDte.Events.get_DocumentEvents(null);
+            evtHdlr1 = new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(OnAfterClosingSolution);
+            evtHdlr2 = new EnvDTE._dispSolutionEvents_OpenedEventHandler(OnOpenedSolution);
+            evtHdlr3 = new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(OnProjectAdded);
+            evtHdlr4 = new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(OnProjectRemoved);
+            evtHdlr5 = new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(OnProjectRenamed);
+            evtHdlr6 = new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(OnItemAdded);
+            evtHdlr7 = new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(OnItemRemoved);
+            evtHdlr8 = new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(OnDocumentSaved);
+            ReConnectIDEEvents();
         }
 
         /// <summary>

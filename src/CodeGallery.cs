@@ -7,6 +7,7 @@ using EnvDTE;
 using ICSharpCode.SharpZipLib.Zip;
 
 using System.Threading;
+using Thread = System.Threading.Thread;
 
 using ArxAddInWiz.WebDownload;
 

@@ -223,6 +223,8 @@ namespace ArxAddInWiz
 				sPath = sPath.Substring( 0,  sPath.IndexOf("ArxAddInWiz"));
 				HHInterop.HtmlHelp_DisplayTopic( 0, sPath + "ArxWizardHelp.chm::HTML/HowToUseObjectARXWizard.htm" );
 			}
+
+			LiveUpdate();
 		}
 
 		/// <summary>
@@ -637,6 +639,47 @@ namespace ArxAddInWiz
 
 		private Thread refreshThread;
 		public delegate void RunRefreshThread();
+
+		/// <summary>
+		/// Hooks Debug Go once; the debugger events object is kept so the handler stays attached.
+		/// </summary>
+		private void ReConnectIDEEvents()
+		{
+			if(evtHdlr0 != null)
+			{
+				return;
+			}
+			debuggerEvents = mApplicationObject.Events.DebuggerEvents;
+			evtHdlr0 = new EnvDTE._dispDebuggerEvents_OnEnterRunModeEventHandler(this.OnEnterRunMode);
+			((EnvDTE._dispDebuggerEvents_Event)debuggerEvents).OnEnterRunMode += evtHdlr0;
+		}
+
+		/// <summary>
+		/// Reuses the named command from an earlier load, else adds it with the satellite bitmap,
+		/// and puts its button on the toolbar and, when given, on the menu bar.
+		/// </summary>
+		private void CreateAddInCommand(CommandBar menuBar, CommandBar toolBar, string name, string text, int bitmapId)
+		{
+			Command cmd = null;
+			try
+			{
+				cmd = mApplicationObject.Commands.Item("ArxAddInWiz.Connect." + name, -1);
+			}
+			catch {}
+			if(cmd == null)
+			{
+				object[] contextGUIDS = new object[] { };
+				cmd = ((Commands2)mApplicationObject.Commands).AddNamedCommand2(mAddInInstance, name, text, text,
+					false, bitmapId, ref contextGUIDS,
+					(int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled,
+					(int)vsCommandStyle.vsCommandStylePict, vsCommandControlType.vsCommandControlTypeButton);
+			}
+			cmd.AddControl(toolBar, toolBar.Controls.Count + 1);
+			if(menuBar != null)
+			{
+				cmd.AddControl(menuBar, 1);
+			}
+		}
 
 		private void RefreshThread()
 		{
