@@ -1,9 +1,9 @@
 /*
- * Hosts a read-only tools-options page that shows the add-in's XML settings store as a tree. The
+ * Hosts a tools-options page that shows the add-in's XML settings store as a tree. The
  * constructor opens the store; when the host calls OnAfterCreated, any missing default entries are
  * written first and then the whole document is rendered, so the new defaults appear in the tree.
- * OK, Cancel and Help do nothing and no properties object is supplied, so nothing on the page is
- * edited.
+ * OK, Cancel and Help do nothing and no properties object is supplied; a value edited in the tree
+ * goes into the shared settings document, which the add-in saves at shutdown.
  */
 using System;
 using System.Drawing;
