@@ -46,7 +46,17 @@ namespace ArxAddInWiz
 
 		private bool TestInternetConnection()
 		{
-			return true;
+			try
+			{
+				System.Net.WebRequest.Create(Connect.szCodeGalleryUrl).GetResponse().Close();
+				return true;
+			}
+			catch (Exception)
+			{
+				System.Windows.Forms.MessageBox.Show("There is no Internet connection to the Code Gallery.", "Code Gallery");
+				mbExecInAction = false;
+				return false;
+			}
 		}
 
 		private void GetCodeGalleryFile()
