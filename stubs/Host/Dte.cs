@@ -216,7 +216,27 @@ namespace ArxHost
 		public object Document { get { return Doc; } }
 		public object DTE { get { return Host.Dte; } }
 		public object ProjectItem { get { return Doc == null ? null : Doc.Item; } }
-		public int HWnd { get { int h = 0; Host.Ui(delegate { h = (int)(MainForm ?? (Control)Page).Handle; }); return h; } }
+		// The IDE's main window is a native window, not a Windows Forms control.
+		static IntPtr mainNative;
+		public IntPtr HWnd
+		{
+			get
+			{
+				IntPtr h = IntPtr.Zero;
+				Host.Ui(delegate
+				{
+					if (MainForm != null && mainNative == IntPtr.Zero)
+					{
+						NativeWindow w = new NativeWindow();
+						w.CreateHandle(new CreateParams() { Caption = "" });
+						mainNative = w.Handle;
+						w.ReleaseHandle();
+					}
+					h = MainForm != null ? mainNative : Page.Handle;
+				});
+				return h;
+			}
+		}
 		public void set_Visible(bool v) { Visible = v; if (v) Activate(); }
 		public void SetTabPicture(object pic) { }
 		public void SetFocus() { Activate(); }
@@ -281,8 +301,9 @@ namespace ArxHost
 			ToolBoxItemImpl i = new ToolBoxItemImpl();
 			i.Name = name;
 			i.Data = data;
+			i.Tab = Tab;
 			Items.Add(i);
-			Host.Ui(delegate { TreeNode n = Tab.Node.Nodes.Add(name); n.ToolTipText = Convert.ToString(data); });
+			Host.Ui(delegate { i.Node = Tab.Node.Nodes.Add(name); i.Node.ToolTipText = Convert.ToString(data); });
 			Console.WriteLine("ArxHost: Toolbox item " + Tab.Name + "/" + name);
 			return i;
 		}
@@ -293,7 +314,10 @@ namespace ArxHost
 		public override string Ifaces { get { return "ToolBoxItem"; } }
 		public string Name;
 		public object Data;
-		public void Delete() { }
+		public TabImpl Tab;
+		public TreeNode Node;
+		public void Delete() { Tab.ToolBoxItems.Items.Remove(this); Host.Ui(delegate { Node.Remove(); }); }
+		public void Select() { Host.Ui(delegate { Node.TreeView.SelectedNode = Node; }); }
 	}
 
 	public class EvImpl : Impl
