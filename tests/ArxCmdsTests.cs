@@ -5,6 +5,9 @@ using ArxHost;
 using EnvDTE;
 using Xunit;
 
+// The tests share the stand-in host's static DTE.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ArxAddInWiz.Tests
 {
 	// Reads and writes the sample's acrxEntryPoint.cpp through ArxCmdDefs, over the stand-in host's
