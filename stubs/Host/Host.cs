@@ -310,16 +310,14 @@ namespace ArxHost
 		}
 
 		// Expands and prints the trees of the tool windows, so runs can be checked from a terminal.
+		// The add-in fills an expanded node later from a worker thread (one node at a time), so each
+		// node is expanded alone, as a user does, and events are pumped until it is filled.
 		void DumpTrees(Control c)
 		{
 			TreeView t = c as TreeView;
 			if (t != null)
-			{
-				t.ExpandAll();
-				t.ExpandAll();
 				foreach (TreeNode n in t.Nodes)
 					Dump(n, "  ");
-			}
 			foreach (Control child in c.Controls)
 				DumpTrees(child);
 		}
@@ -327,8 +325,17 @@ namespace ArxHost
 		static void Dump(TreeNode n, string indent)
 		{
 			Console.WriteLine("ArxHost: tree " + indent + n.Text + (n.ForeColor == Color.Red ? " [red]" : ""));
-			foreach (TreeNode child in n.Nodes)
-				Dump(child, indent + "  ");
+			if (n.Nodes.Count > 0 && indent.Length < 20)
+			{
+				n.Expand();
+				for (int i = 0; i < 50 && n.Nodes.Count > 0 && n.Nodes[0].Text.StartsWith("Loading node"); i++)
+				{
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(100);
+				}
+			}
+			for (int i = 0; i < n.Nodes.Count; i++)
+				Dump(n.Nodes[i], indent + "  ");
 		}
 
 		// Tools.Options: the registered page in a dialog; OK calls OnOK, Cancel OnCancel.
