@@ -245,6 +245,8 @@ namespace ArxHost
 		public int BufOff(int idx)
 		{
 			int line = Box.GetLineFromCharIndex(idx);
+			// Mono counts this line from 1, Windows Forms from 0.
+			while (line > 0 && (Box.GetFirstCharIndexFromLine(line) < 0 || Box.GetFirstCharIndexFromLine(line) > idx)) line--;
 			int col = idx - Box.GetFirstCharIndexFromLine(line);
 			return Math.Min(B.Text.Length, B.OffOfLine(line + 1) + col);
 		}
