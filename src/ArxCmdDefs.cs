@@ -185,9 +185,9 @@ namespace ArxAddInWiz
 				// [macro, App, Grp, Cmd, Loc, flags, NULL].
 				int idx = text.IndexOfAny(sep);
 
-				// With no separator left, idx is -1 and Substring(0) below keeps the whole text,
-				// so the remaining text is taken as the last field.
-				if(idx == -1) tmpList.Add(text);
+				// With no separator left (a macro split across lines), the remaining text is taken
+				// as the last field and the loop ends.
+				if(idx == -1) { tmpList.Add(text); break; }
 				else tmpList.Add(text.Substring(0, idx).Trim());
 
 				// The closing ')' leaves an empty tail, which ends the loop; a trailing comma also
@@ -277,8 +277,7 @@ namespace ArxAddInWiz
 
 			// parse all definitions
 			string txt = txtCmdDef + txtCmdByIdDef + txtAdsDef + txtAdsCmdDef;
-			// Trimming ensures the loop below starts on text, since Substring(0, 2) needs at least
-			// two characters.
+			// Trimming ensures the loop below starts on text.
 			txt = txt.Trim();
 
 			while(txt.Length > 0)
@@ -286,7 +285,7 @@ namespace ArxAddInWiz
 				int idx = txt.IndexOf('\n');
 
 				// avoid comment lines
-				if(txt.Substring(0, 2) == "//")
+				if(txt.StartsWith("//"))
 				{
 					// A comment on the last line has no newline after it, so parsing ends there.
 					if(idx == -1) break;
@@ -294,7 +293,7 @@ namespace ArxAddInWiz
 				}
 			
 				// avoid comment section
-				else if(txt.Substring(0, 2) == "/*")
+				else if(txt.StartsWith("/*"))
 				{
 					idx = txt.IndexOf("*/");
 					txt = txt.Substring(idx+1).Trim();

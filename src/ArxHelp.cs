@@ -27,11 +27,12 @@ namespace ArxAddInWiz
 		static public bool ArxHelp_Display( ref XmlConfigurator.XmlConfig config, Document doc)
 		{	
 			String configStr = ".//Autodesk/Wizards/ObjectARX/Helps/First";
-			if( GetKeyState( VK_LSHIFT) != 0 || GetKeyState( VK_RSHIFT) != 0)
+			// A held key sets the high bit, so the state is negative; the low bit only toggles.
+			if( GetKeyState( VK_LSHIFT) < 0 || GetKeyState( VK_RSHIFT) < 0)
 			{
 				configStr = ".//Autodesk/Wizards/ObjectARX/Helps/Second";
 			}
-			else if( GetKeyState( VK_LCONTROL) != 0 || GetKeyState( VK_RCONTROL) != 0)
+			else if( GetKeyState( VK_LCONTROL) < 0 || GetKeyState( VK_RCONTROL) < 0)
 			{
 				configStr = ".//Autodesk/Wizards/ObjectARX/Helps/Third";
 			}

@@ -599,6 +599,11 @@ namespace ArxAddInWiz
             }
             catch
             {
+                // As for the bases: an error node, so that expanding again retries.
+                treeNode.Nodes.Clear();
+                ClassExplorerTreeNode errorNode = new ClassExplorerTreeNode(ClassExplorerTreeNode.ClassExplorerTreeNodeType.Error);
+                errorNode.NodeFont = regularFont;
+                treeNode.Nodes.Add(errorNode);
             }
             classExplorer.EndUpdate();
         }
@@ -1410,6 +1415,9 @@ namespace ArxAddInWiz
                     classExplorer.SelectedNode = n;
                 }
             }
+            // An empty tree (the solution was closed) has no node to offer a menu for.
+            if (n == null)
+                return;
             ClassExplorerTreeNode pn = (ClassExplorerTreeNode)n.Parent;
 
             ClassExplorerTreeNode.ClassExplorerTreeNodeType tp = n.getNodeType();
@@ -1540,11 +1548,21 @@ namespace ArxAddInWiz
 
         #region Connect the IDE events
         /// <summary>
-        /// Intentionally empty. The handlers stay attached until the refresh loop stops
-        /// re-attaching them.
+        /// Removes the stored handlers, once Dispose has stopped the refresh loop that re-attaches
+        /// them. A control that was never loaded has none.
         /// </summary>
         private void DisconnectIDEEvents()
         {
+            if (solutionEvents == null)
+                return;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing -= new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(evtHdlr1);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened -= new EnvDTE._dispSolutionEvents_OpenedEventHandler(evtHdlr2);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded -= new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(evtHdlr3);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved -= new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(evtHdlr4);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed -= new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(evtHdlr5);
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded -= new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(evtHdlr6);
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved -= new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(evtHdlr7);
+            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved -= new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(evtHdlr8);
         }
 
         /// <summary>
@@ -1779,9 +1797,8 @@ namespace ArxAddInWiz
             TreeNode walked = null;
             if (from == null)
             {
-                // TopNode is the first visible root node. When the tree is scrolled, roots above
-                // it are not searched.
-                walked = classExplorer.TopNode;
+                // The first root node, even when the tree is scrolled past it.
+                walked = classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null;
             }
             else
             {
@@ -1809,7 +1826,7 @@ namespace ArxAddInWiz
             TreeNode walked = null;
             if (from == null)
             {
-                walked = classExplorer.TopNode;
+                walked = classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null;
             }
             else
             {
@@ -1899,7 +1916,7 @@ namespace ArxAddInWiz
             ClassExplorerTreeNode walked = null;
             if (from == null)
             {
-                walked = (ClassExplorerTreeNode)classExplorer.TopNode;
+                walked = (ClassExplorerTreeNode)(classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null);
             }
             else
             {

@@ -192,6 +192,10 @@ namespace ArxAddInWiz
             // Reverse our list of ancestors
             ancestors.Reverse();
 
+            // A class node is its own root class, so when the lookup above fails (the class was
+            // renamed or removed) there is nothing left to walk.
+            if (isRootClass())
+               return null;
             vcWalkingClass = (VCCodeClass)getRootClass();
 
             // Index 0 is skipped because it names the root class. Each later name is looked up in

@@ -185,6 +185,7 @@ namespace ArxAddInWiz
 				{
 					if( (int) msg.WParam == 27)
 						validEntry = false;
+					Parent.Focus();
 					return true;
 				}
 			}
@@ -202,6 +203,7 @@ namespace ArxAddInWiz
 			RectangleF tb = new RectangleF( rect.Left, rect.Top, rect.Width, rect.Height);
 			SolidBrush brush = new SolidBrush( Color.Black);
 			e.Graphics.DrawString (Text, Font, brush, tb);
+			brush.Dispose();
 			Rectangle drop = new Rectangle( rect.Right - rect.Height, rect.Top, rect.Height, rect.Height);
 			ControlPaint.DrawComboButton( e.Graphics, drop, listboxDisplayed ? ButtonState.Pushed : ButtonState.Normal);
 		}
@@ -224,6 +226,7 @@ namespace ArxAddInWiz
 				Rectangle rect = label.Bounds;
 				width = Math.Max (rect.Width, width);
 			}
+			label.Dispose();
 
 			// Calculate the height of the list box based on the
 			// number of items. The scrollbar has a height and width of 
@@ -355,6 +358,7 @@ namespace ArxAddInWiz
 				Rectangle rect = label.Bounds;
 				width = Math.Max (rect.Width, width);
 			}
+			label.Dispose();
 
 			// Calculate the height of the list box based on the
 			// number of items. The scrollbar has a height and width of 

@@ -89,99 +89,106 @@ namespace ArxAddInWiz
 			// Unzip memStream into the ObjectARX Code Gallery toolbox
 
 			ZipInputStream zipInStream = new ZipInputStream( memStream);
-			while( null != zipInStream.GetNextEntry()) // for each entry (ie file in the zip)
+			try
 			{
-				XmlDocument doc = new XmlDocument();
-				doc.XmlResolver = null;
-				doc.Load( zipInStream);
-
-				// there are three kinds of node
-				// Tab - define a new tab in the tool box
-				// Function - an item in the toolbox
-				// Codefragment - also an item in the toolbox
-				XmlNodeList nodeList = doc.SelectNodes("//Tab");
-				if( ( null == nodeList) || ( 0 == nodeList.Count))
+				while( null != zipInStream.GetNextEntry()) // for each entry (ie file in the zip)
 				{
-					zipInStream.Close();
-					mbExecInAction = false;
-					return; // panic - invalid XML
-				}
+					XmlDocument doc = new XmlDocument();
+					doc.XmlResolver = null;
+					doc.Load( zipInStream);
 
-				// its a tab - create it if it doesn't exist
-				EnvDTE.Window	window		= dte.Windows.Item( "{B1E99781-AB81-11D0-B683-00AA00A3EE26}"); 
-				EnvDTE.ToolBox	zeToolBox	= (ToolBox)window.Object; 
-
-				IEnumerator enumerator = nodeList.GetEnumerator();
-				while( enumerator.MoveNext())
-				{
-					XmlNode node = (XmlNode)enumerator.Current;
-					String tabName = node.Attributes.GetNamedItem("name").InnerText;
-
-					// find the toolbox tab
-					ToolBoxTab tab = FindToolBoxTab(zeToolBox, tabName);
-					if( null == tab)
+					// there are three kinds of node
+					// Tab - define a new tab in the tool box
+					// Function - an item in the toolbox
+					// Codefragment - also an item in the toolbox
+					XmlNodeList nodeList = doc.SelectNodes("//Tab");
+					if( ( null == nodeList) || ( 0 == nodeList.Count))
 					{
-						// create a new tab
-						ToolBoxTab newTab = zeToolBox.ToolBoxTabs.Add( tabName);
-						newTab.Activate();
+						zipInStream.Close();
+						mbExecInAction = false;
+						return; // panic - invalid XML
 					}
-					else
+
+					// its a tab - create it if it doesn't exist
+					EnvDTE.Window	window		= dte.Windows.Item( "{B1E99781-AB81-11D0-B683-00AA00A3EE26}"); 
+					EnvDTE.ToolBox	zeToolBox	= (ToolBox)window.Object; 
+
+					IEnumerator enumerator = nodeList.GetEnumerator();
+					while( enumerator.MoveNext())
 					{
-						tab.Activate();
+						XmlNode node = (XmlNode)enumerator.Current;
+						String tabName = node.Attributes.GetNamedItem("name").InnerText;
+
+						// find the toolbox tab
+						ToolBoxTab tab = FindToolBoxTab(zeToolBox, tabName);
+						if( null == tab)
+						{
+							// create a new tab
+							ToolBoxTab newTab = zeToolBox.ToolBoxTabs.Add( tabName);
+							newTab.Activate();
+						}
+						else
+						{
+							tab.Activate();
+						}
+					}
+
+					// process the functions
+					nodeList = doc.SelectNodes("//Function");
+					enumerator = nodeList.GetEnumerator();
+					while( enumerator.MoveNext())
+					{
+						XmlNode function = (XmlNode)enumerator.Current;
+
+						String fnName = function.Attributes.GetNamedItem("name").InnerText;
+
+						XmlNode parent = function.ParentNode;
+						String parentName = parent.Attributes.GetNamedItem("name").InnerText;
+
+	                    // remove the existing if it exists
+	                    ToolBoxTab parentTab = FindToolBoxTab(zeToolBox, parentName);
+	                    ToolBoxItem toolBoxItem = FindToolBoxTabItem(parentTab, fnName);
+	                    if (null != toolBoxItem)
+	                    {
+	                        // delete it
+	                        toolBoxItem.Delete();
+	                    }
+
+	                    // add the tool to the tab
+	                    toolBoxItem = parentTab.ToolBoxItems.Add(fnName, function.InnerText, vsToolBoxItemFormat.vsToolBoxItemFormatText);
+	                    toolBoxItem.Select();
+					}
+
+					// process the codeFragments
+					nodeList = doc.SelectNodes("//CodeFragment");
+					enumerator = nodeList.GetEnumerator();
+					while( enumerator.MoveNext())
+					{
+						XmlNode function		= (XmlNode)enumerator.Current;
+
+						String fnName			= function.Attributes.GetNamedItem("name").InnerText;
+
+						XmlNode parent			= function.ParentNode;
+						String	parentName	= parent.Attributes.GetNamedItem("name").InnerText;
+
+	                    // remove the existing if it exists
+	                    ToolBoxTab parentTab		= FindToolBoxTab(zeToolBox, parentName);	
+	                    ToolBoxItem toolBoxItem	= FindToolBoxTabItem(parentTab, fnName);
+	                    if (null != toolBoxItem)
+	                    {
+	                        // delete it
+	                        toolBoxItem.Delete();
+	                    }
+
+	                    // add the tool to the tab
+	                    toolBoxItem = parentTab.ToolBoxItems.Add( fnName, function.InnerText, vsToolBoxItemFormat.vsToolBoxItemFormatText);
+	                    toolBoxItem.Select();
 					}
 				}
-
-				// process the functions
-				nodeList = doc.SelectNodes("//Function");
-				enumerator = nodeList.GetEnumerator();
-				while( enumerator.MoveNext())
-				{
-					XmlNode function = (XmlNode)enumerator.Current;
-
-					String fnName = function.Attributes.GetNamedItem("name").InnerText;
-
-					XmlNode parent = function.ParentNode;
-					String parentName = parent.Attributes.GetNamedItem("name").InnerText;
-
-                    // remove the existing if it exists
-                    ToolBoxTab parentTab = FindToolBoxTab(zeToolBox, parentName);
-                    ToolBoxItem toolBoxItem = FindToolBoxTabItem(parentTab, fnName);
-                    if (null != toolBoxItem)
-                    {
-                        // delete it
-                        toolBoxItem.Delete();
-                    }
-
-                    // add the tool to the tab
-                    toolBoxItem = parentTab.ToolBoxItems.Add(fnName, function.InnerText, vsToolBoxItemFormat.vsToolBoxItemFormatText);
-                    toolBoxItem.Select();
-				}
-
-				// process the codeFragments
-				nodeList = doc.SelectNodes("//CodeFragment");
-				enumerator = nodeList.GetEnumerator();
-				while( enumerator.MoveNext())
-				{
-					XmlNode function		= (XmlNode)enumerator.Current;
-
-					String fnName			= function.Attributes.GetNamedItem("name").InnerText;
-
-					XmlNode parent			= function.ParentNode;
-					String	parentName	= parent.Attributes.GetNamedItem("name").InnerText;
-
-                    // remove the existing if it exists
-                    ToolBoxTab parentTab		= FindToolBoxTab(zeToolBox, parentName);	
-                    ToolBoxItem toolBoxItem	= FindToolBoxTabItem(parentTab, fnName);
-                    if (null != toolBoxItem)
-                    {
-                        // delete it
-                        toolBoxItem.Delete();
-                    }
-
-                    // add the tool to the tab
-                    toolBoxItem = parentTab.ToolBoxItems.Add( fnName, function.InnerText, vsToolBoxItemFormat.vsToolBoxItemFormatText);
-                    toolBoxItem.Select();
-				}
+			}
+			catch( Exception)
+			{
+				// a corrupt zip, invalid XML or an entry without a name: treated as the invalid XML above
 			}
 
 			// end of unzip - tidy up

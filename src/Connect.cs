@@ -419,13 +419,13 @@ namespace ArxAddInWiz
 			Assembly resourceAsm = Assembly.LoadFrom(mAddInInstance.SatelliteDllPath);
 			// Only the first manifest resource in the satellite assembly is searched.
 			System.IO.Stream resourceStream = resourceAsm.GetManifestResourceStream(resourceAsm.GetManifestResourceNames()[0]);
-			ResourceReader resources = new ResourceReader(resourceStream);
+			using(ResourceReader resources = new ResourceReader(resourceStream))
 			foreach(DictionaryEntry	de in resources)
 			{
 				if(de.Key.ToString() == name)
 				{
-					// Returns a copy so the image does not depend on the reader. The method
-					// returns null when no key matches.
+					// Returns a copy so the image does not depend on the reader, which closes the
+					// stream. The method returns null when no key matches.
 					return new Bitmap((Image)de.Value);
 				}
 			}
@@ -552,9 +552,8 @@ namespace ArxAddInWiz
 				(VCConfiguration)((IVCCollection)vcProj.Configurations).Item(sConfiguration);
 			if(vcConfig == null)
 			{
-				// The null propagates to callers, including recursive ones that assign it to
-				// listDep.
-				return null;
+				// A project without the active configuration adds nothing, like a non-ARX one.
+				return listDep;
 			}
 
 			BuildDependencies bd = prj.DTE.Solution.SolutionBuild.BuildDependencies;
@@ -625,11 +624,11 @@ namespace ArxAddInWiz
 				wks = wks.Substring(0, wks.LastIndexOf('\\'));
 			}
 
-			byte[] info = new System.Text.ASCIIEncoding().GetBytes(listDep);
+			byte[] info = System.Text.Encoding.Default.GetBytes(listDep);
 			FileStream stm= File.Create(wks + "\\acad.rx");
-			// With ASCII encoding the byte count equals the string length. File.Create overwrites
-			// an existing acad.rx.
-			stm.Write(info, 0, listDep.Length);
+			// The system code page keeps paths with accented letters. File.Create overwrites an
+			// existing acad.rx.
+			stm.Write(info, 0, info.Length);
 			stm.Close();
 		}
 

@@ -16,7 +16,8 @@ namespace ArxAddInWiz.Tests
 	{
 		ItemImpl entryItem;
 
-		ArxCmdDefs Load()
+		// edit: the text to replace in the sample's acrxEntryPoint.cpp, then its replacement.
+		ArxCmdDefs Load(params string[] edit)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "arxcmds-" + Guid.NewGuid().ToString("N"));
 			string sample = AppDomain.CurrentDomain.BaseDirectory;
@@ -28,6 +29,8 @@ namespace ArxAddInWiz.Tests
 				string to = Path.Combine(dir, f.Substring(sample.Length + 1));
 				Directory.CreateDirectory(Path.GetDirectoryName(to));
 				File.Copy(f, to);
+				if (edit.Length > 0 && f.EndsWith("acrxEntryPoint.cpp"))
+					File.WriteAllText(to, File.ReadAllText(to).Replace(edit[0], edit[1]));
 			}
 			Host.Dte = new DteImpl();
 			Host.Dte.Solution = SolutionImpl.Load(Path.Combine(dir, "Sample.arxsln"));
@@ -93,6 +96,21 @@ namespace ArxAddInWiz.Tests
 			entryItem.Code.Synchronize();
 			Assert.True(defs.LoadDefinitions((ProjectItem)entryItem.P));
 			return defs;
+		}
+
+		[Fact]
+		public void ReadsAnEntryWhoseClosingParenthesisIsOnTheNextLine()
+		{
+			ArxCmdDefs defs = null;
+			System.Threading.Thread load = new System.Threading.Thread(delegate ()
+			{
+				defs = Load("sampleadd, false)", "sampleadd, false\n)");
+			});
+			load.IsBackground = true;
+			load.Start();
+			Assert.True(load.Join(20000), "reading the entries does not end");
+			Assert.Equal(2, Commands(defs).Count);
+			Assert.NotNull(defs.FindAdsSymbol("sampleadd"));
 		}
 
 		[Fact]

@@ -76,15 +76,21 @@ namespace ArxAddInWiz.Tests
 			return n;
 		}
 
-		[Fact]
-		public void ImplementsABaseMethodAsAnOverrideInTheClass()
+		static TreeView Load(ClassExplorerCtrl ctrl)
 		{
-			ClassExplorerCtrl ctrl = new ClassExplorerCtrl();
 			IntPtr handle = ctrl.Handle;
 			ctrl.LoadClassExplorer((_DTE)Host.Dte.P, Host.AddIn.SatelliteDllPath);
 			TreeView tree = null;
 			foreach (Control c in ctrl.Controls)
 				if (c is TreeView) tree = (TreeView)c;
+			return tree;
+		}
+
+		[Fact]
+		public void ImplementsABaseMethodAsAnOverrideInTheClass()
+		{
+			ClassExplorerCtrl ctrl = new ClassExplorerCtrl();
+			TreeView tree = Load(ctrl);
 			TreeNode cls = Open(Open(tree.Nodes, "SampleDbx").Nodes, "CSampleEntity");
 			TreeNode method = Open(Open(Open(cls.Nodes, "Base classes").Nodes, "AcDbEntity").Nodes, "subViewportDraw (AcGiViewportDraw*)");
 			ctrl.ImplementMethodToClass(method);
@@ -94,6 +100,47 @@ namespace ArxAddInWiz.Tests
 			string cpp = File.ReadAllText(Path.Combine(dir, "SampleDbx/SampleEntity.cpp"));
 			Assert.Contains("void CSampleEntity::subViewportDraw (AcGiViewportDraw* mode) {", cpp);
 			Assert.Contains("AcDbEntity::subViewportDraw (mode) ;", cpp);
+		}
+
+		// Renaming the class of the first project and saving while the tree is scrolled down to the
+		// second: the refresh finds the first project's node and drops the class node that no longer
+		// resolves.
+		[Fact]
+		public void SavingARenamedClassReplacesItsNodeWhileTheTreeIsScrolled()
+		{
+			ClassExplorerCtrl ctrl = new ClassExplorerCtrl();
+			TreeView tree = Load(ctrl);
+			TreeNode arx = Open(tree.Nodes, "SampleArx");
+			Open(arx.Nodes, "CSampleArxApp");
+			tree.TopNode = Open(tree.Nodes, "SampleDbx");
+			Assert.Equal("SampleDbx", tree.TopNode.Text);
+			DocImpl doc = Host.OpenDoc(Path.Combine(dir, "SampleArx/acrxEntryPoint.cpp"));
+			doc.B.Replace(0, doc.B.Text.Length, doc.B.Text.Replace("class CSampleArxApp ", "class CSampleApp "));
+			Host.SaveDoc(doc);
+			for (int i = 0; i < 50 && Find(arx.Nodes, "CSampleApp") == null; i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(100);
+			}
+			ctrl.Dispose();
+
+			Assert.Equal(1, arx.Nodes.Count);
+			Assert.Equal("CSampleApp", arx.Nodes[0].Text);
+		}
+
+		// Right-clicking the empty tree once the solution is closed.
+		[Fact]
+		public void TheContextMenuOfTheEmptyTreeAfterTheSolutionClosedIsEmpty()
+		{
+			ClassExplorerCtrl ctrl = new ClassExplorerCtrl();
+			TreeView tree = Load(ctrl);
+			Open(tree.Nodes, "SampleArx");
+			Host.Dte.Events.SolutionEvents.Fire("AfterClosing");
+			tree.ContextMenu.Show(tree, new System.Drawing.Point(5, 5));
+			ctrl.Dispose();
+
+			Assert.Empty(tree.Nodes);
+			Assert.Empty(tree.ContextMenu.MenuItems);
 		}
 	}
 }
