@@ -34,7 +34,9 @@ namespace ArxAddInWiz.Tests
 		[Fact]
 		public void CodeGalleryFillsTheToolboxAndReplacesItsItemsOnTheNextRun()
 		{
-			byte[] zip = Zip(Gallery);
+			// first a gallery with an unnamed entry, which ends its run as invalid XML
+			byte[] zip = Zip(Gallery.Replace("<Function name=\"print\">", "<Function>"));
+			int served = 0;
 			HttpListener server = new HttpListener();
 			int port = new Random().Next(20000, 30000);
 			server.Prefixes.Add("http://*:" + port + "/");
@@ -49,6 +51,7 @@ namespace ArxAddInWiz.Tests
 						ctx.Response.ContentLength64 = zip.Length;
 						ctx.Response.OutputStream.Write(zip, 0, zip.Length);
 						ctx.Response.Close();
+						served++;
 					}
 				}
 				catch (Exception) { } // the listener is stopped
@@ -64,11 +67,20 @@ namespace ArxAddInWiz.Tests
 			CodeGallery gallery = new CodeGallery((_DTE)Host.Dte.P);
 			try
 			{
+				Assert.True(gallery.Exec(null, null));
+				for (int i = 0; i < 100 && served < 2; i++) // the connection test and the download
+					Thread.Sleep(100);
+				zip = Zip(Gallery);
+				bool started = false;
+				for (int i = 0; i < 100 && !(started = gallery.Exec(null, null)); i++)
+					Thread.Sleep(100);
+				Assert.True(started);
 				// the second run deletes and adds again the items of the first
 				Impl[] before = new Impl[0];
 				for (int run = 0; run < 2; run++)
 				{
-					Assert.True(gallery.Exec(null, null));
+					if (run > 0)
+						Assert.True(gallery.Exec(null, null));
 					TabImpl tab = null;
 					for (int i = 0; i < 100 && (tab == null || tab.ToolBoxItems.Items.Count < 2
 						|| Array.Exists(before, tab.ToolBoxItems.Items.Contains)); i++)
