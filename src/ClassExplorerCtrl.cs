@@ -67,14 +67,14 @@ namespace ArxAddInWiz
         private EnvDTE.SolutionEvents solutionEvents;
         private EnvDTE.ProjectItemsEvents solutionItemsEvents;
         private EnvDTE.DocumentEvents documentEvents;
-        private EnvDTE._dispSolutionEvents_AfterClosingEventHandler evtHdlr1;
-        private EnvDTE._dispSolutionEvents_OpenedEventHandler evtHdlr2;
-        private EnvDTE._dispSolutionEvents_ProjectAddedEventHandler evtHdlr3;
-        private EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler evtHdlr4;
-        private EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler evtHdlr5;
-        private EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler evtHdlr6;
-        private EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler evtHdlr7;
-        private EnvDTE._dispDocumentEvents_DocumentSavedEventHandler evtHdlr8;
+        private EnvDTE._dispSolutionEvents_AfterClosingEventHandler afterClosingHandler;
+        private EnvDTE._dispSolutionEvents_OpenedEventHandler openedHandler;
+        private EnvDTE._dispSolutionEvents_ProjectAddedEventHandler projectAddedHandler;
+        private EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler projectRemovedHandler;
+        private EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler projectRenamedHandler;
+        private EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler itemAddedHandler;
+        private EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler itemRemovedHandler;
+        private EnvDTE._dispDocumentEvents_DocumentSavedEventHandler documentSavedHandler;
 
         //
         public delegate void RunPopulateSolution();
@@ -1555,14 +1555,14 @@ namespace ArxAddInWiz
         {
             if (solutionEvents == null)
                 return;
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing -= new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(evtHdlr1);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened -= new EnvDTE._dispSolutionEvents_OpenedEventHandler(evtHdlr2);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded -= new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(evtHdlr3);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved -= new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(evtHdlr4);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed -= new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(evtHdlr5);
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded -= new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(evtHdlr6);
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved -= new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(evtHdlr7);
-            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved -= new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(evtHdlr8);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing -= afterClosingHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened -= openedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded -= projectAddedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved -= projectRemovedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed -= projectRenamedHandler;
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded -= itemAddedHandler;
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved -= itemRemovedHandler;
+            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved -= documentSavedHandler;
         }
 
         /// <summary>
@@ -1574,14 +1574,14 @@ namespace ArxAddInWiz
             solutionEvents = mDte.Events.SolutionEvents;
             solutionItemsEvents = mDte.Events.SolutionItemsEvents;
             documentEvents = mDte.Events.get_DocumentEvents(null);
-            evtHdlr1 = new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(OnAfterClosingSolution);
-            evtHdlr2 = new EnvDTE._dispSolutionEvents_OpenedEventHandler(OnOpenedSolution);
-            evtHdlr3 = new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(OnProjectAdded);
-            evtHdlr4 = new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(OnProjectRemoved);
-            evtHdlr5 = new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(OnProjectRenamed);
-            evtHdlr6 = new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(OnItemAdded);
-            evtHdlr7 = new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(OnItemRemoved);
-            evtHdlr8 = new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(OnDocumentSaved);
+            afterClosingHandler = new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(OnAfterClosingSolution);
+            openedHandler = new EnvDTE._dispSolutionEvents_OpenedEventHandler(OnOpenedSolution);
+            projectAddedHandler = new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(OnProjectAdded);
+            projectRemovedHandler = new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(OnProjectRemoved);
+            projectRenamedHandler = new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(OnProjectRenamed);
+            itemAddedHandler = new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(OnItemAdded);
+            itemRemovedHandler = new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(OnItemRemoved);
+            documentSavedHandler = new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(OnDocumentSaved);
             ReConnectIDEEvents();
         }
 
@@ -1592,27 +1592,27 @@ namespace ArxAddInWiz
         /// </summary>
         private void ReConnectIDEEvents()
         {
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing -= new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(evtHdlr1);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened -= new EnvDTE._dispSolutionEvents_OpenedEventHandler(evtHdlr2);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded -= new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(evtHdlr3);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved -= new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(evtHdlr4);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed -= new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(evtHdlr5);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing -= afterClosingHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened -= openedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded -= projectAddedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved -= projectRemovedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed -= projectRenamedHandler;
 
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded -= new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(evtHdlr6);
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved -= new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(evtHdlr7);
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded -= itemAddedHandler;
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved -= itemRemovedHandler;
 
-            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved -= new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(evtHdlr8);
+            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved -= documentSavedHandler;
             //
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing += new EnvDTE._dispSolutionEvents_AfterClosingEventHandler(evtHdlr1);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened += new EnvDTE._dispSolutionEvents_OpenedEventHandler(evtHdlr2);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded += new EnvDTE._dispSolutionEvents_ProjectAddedEventHandler(evtHdlr3);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved += new EnvDTE._dispSolutionEvents_ProjectRemovedEventHandler(evtHdlr4);
-            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed += new EnvDTE._dispSolutionEvents_ProjectRenamedEventHandler(evtHdlr5);
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).AfterClosing += afterClosingHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).Opened += openedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectAdded += projectAddedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRemoved += projectRemovedHandler;
+            ((EnvDTE._dispSolutionEvents_Event)solutionEvents).ProjectRenamed += projectRenamedHandler;
 
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded += new EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler(evtHdlr6);
-            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved += new EnvDTE._dispProjectItemsEvents_ItemRemovedEventHandler(evtHdlr7);
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemAdded += itemAddedHandler;
+            ((EnvDTE._dispProjectItemsEvents_Event)solutionItemsEvents).ItemRemoved += itemRemovedHandler;
 
-            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved += new EnvDTE._dispDocumentEvents_DocumentSavedEventHandler(evtHdlr8);
+            ((EnvDTE._dispDocumentEvents_Event)documentEvents).DocumentSaved += documentSavedHandler;
         }
 
         /// <summary>

@@ -173,8 +173,8 @@ namespace ArxAddInWiz
 		/// <seealso class='IDTExtensibility2' />
 		public void OnDisconnection(ext_DisconnectMode disconnectMode, ref Array custom)
 		{            
-			((EnvDTE._dispDebuggerEvents_Event)mApplicationObject.Events.DebuggerEvents).OnEnterRunMode -= evtHdlr0;
-			evtHdlr0 = null;
+			((EnvDTE._dispDebuggerEvents_Event)mApplicationObject.Events.DebuggerEvents).OnEnterRunMode -= enterRunModeHandler;
+			enterRunModeHandler = null;
 
 			// The refresh loop never exits on its own, so it has to be aborted at unload.
 			if(refreshThread.IsAlive)
@@ -632,7 +632,7 @@ namespace ArxAddInWiz
 			stm.Close();
 		}
 
-		private EnvDTE._dispDebuggerEvents_OnEnterRunModeEventHandler evtHdlr0;
+		private EnvDTE._dispDebuggerEvents_OnEnterRunModeEventHandler enterRunModeHandler;
 
 		EnvDTE.DebuggerEvents debuggerEvents;
 
@@ -644,13 +644,13 @@ namespace ArxAddInWiz
 		/// </summary>
 		private void ReConnectIDEEvents()
 		{
-			if(evtHdlr0 != null)
+			if(enterRunModeHandler != null)
 			{
 				return;
 			}
 			debuggerEvents = mApplicationObject.Events.DebuggerEvents;
-			evtHdlr0 = new EnvDTE._dispDebuggerEvents_OnEnterRunModeEventHandler(this.OnEnterRunMode);
-			((EnvDTE._dispDebuggerEvents_Event)debuggerEvents).OnEnterRunMode += evtHdlr0;
+			enterRunModeHandler = new EnvDTE._dispDebuggerEvents_OnEnterRunModeEventHandler(this.OnEnterRunMode);
+			((EnvDTE._dispDebuggerEvents_Event)debuggerEvents).OnEnterRunMode += enterRunModeHandler;
 		}
 
 		/// <summary>
