@@ -59,7 +59,7 @@ namespace ArxAddInWiz
 		/// <returns>return true if some commands have been modified</returns>
 		public bool IsDirty()
 		{
-			return (cmdState == CommandState.Normal) ? false : true;
+			return cmdState != CommandState.Normal;
 		}
 
 		/// <summary>

@@ -90,7 +90,7 @@ namespace ArxAddInWiz
 		public bool IsDirty()
 		{
 			// Any flag other than Normal, Deleted included, counts as a change.
-			return (cmdState == CommandState.Normal) ? false : true;
+			return cmdState != CommandState.Normal;
 		}
 
 		/// <summary>

@@ -247,38 +247,31 @@ namespace ArxAddInWiz
 			{
 				if(commandName == "ArxAddInWiz.Connect.ArxCmds")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 				if(commandName == "ArxAddInWiz.Connect.QuamelioClassExplorer")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 				if(commandName == "ArxAddInWiz.Connect.CodeGallery")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}			
 				if(commandName == "ArxAddInWiz.Connect.LiveUpdate")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}			
 				if(commandName == "ArxAddInWiz.Connect.ArxHelp")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 				if(commandName == "ArxAddInWiz.Connect.Config")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 				if(commandName == "ArxAddInWiz.Connect.AboutBox")
 				{
-					status = (EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusEnabled |
-						(EnvDTE.vsCommandStatus)EnvDTE.vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 			}
 		}

@@ -135,15 +135,11 @@ namespace ArxAddInWiz
 			configItemsTree.BeginUpdate();
 			configItemsTree.Nodes.Clear();
 
-			XmlDocument m_currentFile = mConfig.XmlDoc;
-			XmlNode currentNode = m_currentFile.DocumentElement;
-			XmlNode rootNode = currentNode;
+			XmlNode rootNode = mConfig.XmlDoc.DocumentElement;
 
-			TreeNodeCollection currentTreeNode = configItemsTree.Nodes;
+			configItemsTree.Nodes.Add(new TreeNode(rootNode.Name));
 
-			currentTreeNode.Add(new TreeNode(currentNode.Name));
-
-			this.CreateXMLTree(rootNode, currentTreeNode[0].Nodes);
+			this.CreateXMLTree(rootNode, configItemsTree.Nodes[0].Nodes);
 
 			configItemsTree.EndUpdate();
 			configItemsTree.ExpandAll();
