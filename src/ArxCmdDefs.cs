@@ -51,12 +51,12 @@ namespace ArxAddInWiz
 				if(grp.IsDirty()) return true;
 			}
 
-			IEnumerator iter2 = adsSymbols.GetEnumerator();
+			IEnumerator adsIter = adsSymbols.GetEnumerator();
 			ArxAdsData ads;
 
-			while(iter2.MoveNext())
+			while(adsIter.MoveNext())
 			{
-				ads = (ArxAdsData)iter2.Current;
+				ads = (ArxAdsData)adsIter.Current;
 				if(ads.IsDirty()) return true;
 			}
 

@@ -359,15 +359,15 @@ namespace ArxAddInWiz
             {
                 if (codeElement.Kind != EnvDTE.vsCMElement.vsCMElementClass)
                     continue;
-                    ClassExplorerTreeNode treeNode2 = new ClassExplorerTreeNode(codeElement);
-                    treeNode2.NodeFont = regularFont;
-                    parentNode.Nodes.Add(treeNode2);
+                    ClassExplorerTreeNode classNode = new ClassExplorerTreeNode(codeElement);
+                    classNode.NodeFont = regularFont;
+                    parentNode.Nodes.Add(classNode);
 
-                    ClassExplorerTreeNode treeNode3 =
+                    ClassExplorerTreeNode expandNode =
                         new ClassExplorerTreeNode(ClassExplorerTreeNode.ClassExplorerTreeNodeType.Expandable);
 
-                    treeNode3.NodeFont = regularFont;
-                    treeNode2.Nodes.Add(treeNode3);
+                    expandNode.NodeFont = regularFont;
+                    classNode.Nodes.Add(expandNode);
              }
 
             classExplorer.EndUpdate();
@@ -577,11 +577,11 @@ namespace ArxAddInWiz
                     {
                         System.Diagnostics.Trace.WriteLine("Exception: PopulateClassExec");
                     }
-                    ClassExplorerTreeNode n1 = new ClassExplorerTreeNode(
+                    ClassExplorerTreeNode unclassifiedNode = new ClassExplorerTreeNode(
                             ClassExplorerTreeNode.ClassExplorerTreeNodeType.UnclassifiedMembers);
-                    n1.NodeFont = regularFont;
+                    unclassifiedNode.NodeFont = regularFont;
                     
-                    parentNode.Nodes.Add(n1);
+                    parentNode.Nodes.Add(unclassifiedNode);
                 }
 
                 VCCodeElements elements = (VCCodeElements)(parentClass.Children);
@@ -653,19 +653,19 @@ namespace ArxAddInWiz
                     }
                     for (int i = 1; i <= bases.Count; i++)
                     {
-                        VCCodeElement htd = (VCCodeElement)bases.Item(i);
-                        if (htd == null)
+                        VCCodeElement baseElement = (VCCodeElement)bases.Item(i);
+                        if (baseElement == null)
                             continue;
-                        if (htd.Kind != EnvDTE.vsCMElement.vsCMElementVCBase)
+                        if (baseElement.Kind != EnvDTE.vsCMElement.vsCMElementVCBase)
                             continue;
 
-                        VCCodeBase bs = (VCCodeBase)htd;
+                        VCCodeBase bs = (VCCodeBase)baseElement;
                         VCCodeClass bc = (VCCodeClass)bs.Class;
 
                         ClassExplorerTreeNode baseclsNode = FindNode(baseParent, bc.Name, false);
                         if (baseclsNode == null)
                         {
-                            baseclsNode = new ClassExplorerTreeNode((EnvDTE.CodeElement)htd);
+                            baseclsNode = new ClassExplorerTreeNode((EnvDTE.CodeElement)baseElement);
                             baseclsNode.NodeFont = regularFont;
                             baseParent.Nodes.Add(baseclsNode);
 
@@ -850,9 +850,7 @@ namespace ArxAddInWiz
         /// </summary>
         private void UpdateClassExec(object obj)
         {
-            EnvDTE.CodeElement codeElement = (EnvDTE.CodeElement)obj;
-            VCCodeElement vcCodeElement = (VCCodeElement)codeElement;
-            VCCodeClass codeClass = (VCCodeClass)vcCodeElement;
+            VCCodeClass codeClass = (VCCodeClass)obj;
             ArrayList nodes = FindClassNodes(null, codeClass);
             for (int i = 0; i < nodes.Count; i++)
             {
@@ -901,13 +899,13 @@ namespace ArxAddInWiz
                     // it can be expanded like a class.
                     for (int i = 1; i <= elements.Count; i++)
                     {
-                        VCCodeElement base1 = (VCCodeElement)elements.Item(i);
-                        if (base1 == null)
+                        VCCodeElement baseElement = (VCCodeElement)elements.Item(i);
+                        if (baseElement == null)
                             continue;
-                        if (base1.Kind != EnvDTE.vsCMElement.vsCMElementVCBase)
+                        if (baseElement.Kind != EnvDTE.vsCMElement.vsCMElementVCBase)
                             continue;
 
-                        ClassExplorerTreeNode baseNode = new ClassExplorerTreeNode((EnvDTE.CodeElement)base1);
+                        ClassExplorerTreeNode baseNode = new ClassExplorerTreeNode((EnvDTE.CodeElement)baseElement);
                         baseNode.NodeFont = regularFont;
                         treeNode.Nodes.Add(baseNode);
 
@@ -1044,8 +1042,8 @@ namespace ArxAddInWiz
                             String xPath = "./method[@name = '" + func.Name + "']";
                             foreach (XmlElement ctgElt in ndl)
                             {
-                                XmlNodeList ndl1 = ctgElt.SelectNodes(xPath);
-                                if (ndl1.Count > 0)
+                                XmlNodeList methodNodes = ctgElt.SelectNodes(xPath);
+                                if (methodNodes.Count > 0)
                                 {
                                     string catName = ctgElt.GetAttribute("name");
                                     TreeNode categoryNode = FindNode(classNode, catName, false);
@@ -1187,8 +1185,8 @@ namespace ArxAddInWiz
                     }
                 }
                 parentage.Reverse();
-                ClassExplorerTreeNode base1 = (ClassExplorerTreeNode)parentage[1];
-                VCCodeClass baseClass = (VCCodeClass)base1.getCodeElement();
+                ClassExplorerTreeNode baseNode = (ClassExplorerTreeNode)parentage[1];
+                VCCodeClass baseClass = (VCCodeClass)baseNode.getCodeElement();
                 
                 string sig = member.get_Prototype((int)
                       (EnvDTE.vsCMPrototype.vsCMPrototypeType)
@@ -2051,21 +2049,21 @@ namespace ArxAddInWiz
             {
                 try
                 {
-                    VCCodeElement elt1 = null;
+                    VCCodeElement firstElement = null;
                     for (int i = 1; i <= prj.CodeModel.CodeElements.Count; i++)
                     {
-                        elt1 = prj.CodeModel.CodeElements.Item(i) as VCCodeElement;
-                        if (elt1 != null)
+                        firstElement = prj.CodeModel.CodeElements.Item(i) as VCCodeElement;
+                        if (firstElement != null)
                             break;
                     }
-                    if (elt1 != null)
+                    if (firstElement != null)
                     {
                         EnvDTE.Window nw = null;
 
-                        if (!mDte.ItemOperations.IsFileOpen(elt1.File,
+                        if (!mDte.ItemOperations.IsFileOpen(firstElement.File,
                                                             EnvDTE.Constants.vsViewKindCode))
                         {
-                            nw = mDte.ItemOperations.OpenFile(elt1.File,
+                            nw = mDte.ItemOperations.OpenFile(firstElement.File,
                                                                 EnvDTE.Constants.vsViewKindCode);
                         }
                         else
@@ -2074,7 +2072,7 @@ namespace ArxAddInWiz
                             {
                                 if (w.Document != null)
                                 {
-                                    if ((w.Document.Path + w.Document.Name) == elt1.File)
+                                    if ((w.Document.Path + w.Document.Name) == firstElement.File)
                                     {
                                         nw = w;
                                         break;
@@ -2138,7 +2136,7 @@ namespace ArxAddInWiz
                 // If the key is missing, the result is an empty string, and the wizard path is
                 // then used as given.
                 Microsoft.Win32.RegistryKey registryKey =
-                    Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\" + ((EnvDTE._DTE)mDte.Application).Version + "\\Setup\\VS");
+                    Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\" + mDte.Application.Version + "\\Setup\\VS");
                 String path = registryKey.GetValue("ProductDir").ToString();
                 registryKey.Close();
 

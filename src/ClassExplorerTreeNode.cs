@@ -58,27 +58,27 @@ namespace ArxAddInWiz
          {
          case (ClassExplorerTreeNodeType.Error):
             Text = szError;
-            ImageIndex = 22;
+            ImageIndex = ClassExplorerCtrl.errorIndex;
             break;
          case (ClassExplorerTreeNodeType.NoProject):
             Text = szNoCppProject;
-            ImageIndex = 22;
+            ImageIndex = ClassExplorerCtrl.errorIndex;
             break;
          case (ClassExplorerTreeNodeType.Expandable):
             Text = szLoadingNode;
-            ImageIndex = 0;	
+            ImageIndex = ClassExplorerCtrl.expandableIndex;
             break;
          case (ClassExplorerTreeNodeType.BaseClasses):
             Text = szBaseClasses;
-            ImageIndex = 2;
+            ImageIndex = ClassExplorerCtrl.baseIndex;
             break;
          case (ClassExplorerTreeNodeType.UnclassifiedMembers):
             Text = szUnclassified;
-            ImageIndex = 23;
+            ImageIndex = ClassExplorerCtrl.methodGroup;
             break;
          case (ClassExplorerTreeNodeType.Category):
             Text = "";
-            ImageIndex = 23;
+            ImageIndex = ClassExplorerCtrl.methodGroup;
             break;
          }
          SelectedImageIndex = ImageIndex;
@@ -86,7 +86,7 @@ namespace ArxAddInWiz
       }
 
       public ClassExplorerTreeNode(EnvDTE.Project prj)
-         : base(prj.Name, 0, 0)
+         : base(prj.Name, ClassExplorerCtrl.projectIndex, ClassExplorerCtrl.projectIndex)
       {
          codeEltKind = vsCMElement.vsCMElementOther;
          nodeType = ClassExplorerTreeNodeType.ProjectObjet;
@@ -99,7 +99,7 @@ namespace ArxAddInWiz
       /// their plain name, which the ancestor walk in getCodeElement uses as a Bases key.
       /// </summary>
       public ClassExplorerTreeNode(EnvDTE.CodeElement elt)
-         : base(elt.Name, 1, 1)
+         : base(elt.Name, ClassExplorerCtrl.classIndex, ClassExplorerCtrl.classIndex)
       {
          codeEltKind = elt.Kind;
          nodeType = ClassExplorerTreeNodeType.VCObject;
@@ -107,8 +107,7 @@ namespace ArxAddInWiz
          switch (codeEltKind)
          {
          case vsCMElement.vsCMElementFunction:
-            VCCodeFunction funcElt = (Microsoft.VisualStudio.VCCodeModel.VCCodeFunction)elt;
-            Text = CodeElementName((VCCodeElement)funcElt);
+            Text = CodeElementName((VCCodeElement)elt);
             break;
          case vsCMElement.vsCMElementClass:
             break;
@@ -247,7 +246,7 @@ namespace ArxAddInWiz
 
       public bool isRootClass()
       {
-         return (codeEltKind == vsCMElement.vsCMElementClass) ? true : false;
+         return codeEltKind == vsCMElement.vsCMElementClass;
       }
 
       /// <summary>

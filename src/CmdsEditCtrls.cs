@@ -243,7 +243,7 @@ namespace ArxAddInWiz
 
 			// Check the list box boundaries and adjust the place of
 			// display if needed.
-			Rectangle rectWorkingArea;;
+			Rectangle rectWorkingArea;
 			rectWorkingArea = new Rectangle( new Point(0,0), Parent.ClientSize);
 
 			width = Math.Min( width, rectWorkingArea.Width);
@@ -374,7 +374,7 @@ namespace ArxAddInWiz
 
 			// Check the list box boundaries and adjust the place of
 			// display if needed.
-			Rectangle rectWorkingArea;;
+			Rectangle rectWorkingArea;
 			rectWorkingArea = new Rectangle( new Point(0,0), Parent.ClientSize);
 
 			width = Math.Min( width, rectWorkingArea.Width);
