@@ -84,13 +84,13 @@ namespace ArxAddInWiz.Tests
 			Assert.Contains("ACED_ADSSYMBOL_ENTRY_AUTO(CSampleArxApp, samplesub, false)", text);
 			Assert.Contains("static void AdskSampleDraw", text);
 			Assert.Contains("static int ads_samplesub", text);
-			ArxCmdDefs again = Load2(text);
+			ArxCmdDefs again = Reload(text);
 			Assert.Equal(3, Commands(again).Count);
 			Assert.NotNull(again.FindAdsSymbol("samplesub"));
 		}
 
 		// Reads the definitions from the written text again.
-		ArxCmdDefs Load2(string text)
+		ArxCmdDefs Reload(string text)
 		{
 			ArxCmdDefs defs = new ArxCmdDefs();
 			entryItem.Code.Synchronize();
@@ -135,7 +135,7 @@ namespace ArxAddInWiz.Tests
 			Assert.Contains("ACED_ADSSYMBOL_ENTRY_AUTO(CSampleArxApp, samplesum, false)", text);
 			Assert.Contains("static int ads_samplesum", text);
 			Assert.DoesNotContain("int ads_sampleadd", text);
-			ArxCmdDefs again = Load2(text);
+			ArxCmdDefs again = Reload(text);
 			Assert.Equal(2, Commands(again).Count);
 			Assert.Equal(1, again.adsSymbols.Count);
 		}
